@@ -116,8 +116,8 @@ namespace ElveRo.QuaroLix
             CEntryDef d = entryList.FileEntryList[entryList.FileEntryList.Count - 1];
             uint offset = (uint)(d.FileEntryOffset + T_FLASH_FILE_ENTRY.GetStructSize());
             // The last slot of each block is kept for a link entry, so a block counts as full one
-            // entry before m_maxEntries; with 512-byte blocks and 32-byte entries, 16 slots fit
-            // and only 15 take file entries.
+            // entry before m_maxEntries; with 512-byte blocks and 35-byte entries, 14 slots fit
+            // and only 13 take file entries.
             if (entryList.FileEntryList.Count < (m_maxEntries - 1))
                 isLast = false;
             return offset;
@@ -162,6 +162,7 @@ namespace ElveRo.QuaroLix
                     CEntryDef entryDef = new CEntryDef(entryListOfLists.FileEntryListOffset, newFileEntry);
                     CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Add entrydef {0}\n", entryDef.ToString()));
                     entryListOfLists.FileEntryList.Add(entryDef);
+                    fileEntry = entryListOfLists.FileEntryListOffset;
                     return true;
                 }
 
@@ -270,10 +271,11 @@ namespace ElveRo.QuaroLix
             if (!wp.CanWrite) return false;
             BinaryWriter bw = new BinaryWriter(wp);
 
-            uint offset = 0;
+            uint offset = m_offset;
 
             foreach (CEntryDefsList entryListOfLists in m_fileEntryListOfLists)
             {
+                offset = entryListOfLists.FileEntryListOffset;
                 CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Write entrydefTable at {0:X8}\n", entryListOfLists.FileEntryListOffset));
                 foreach (CEntryDef entryDef in entryListOfLists.FileEntryList)
                 {
@@ -301,7 +303,7 @@ namespace ElveRo.QuaroLix
 
         /// <summary>
         /// Yields only valid entries whose entry position equals parent, searching every list in
-        /// order.
+        /// order; the links to next blocks are no children.
         /// </summary>
         public IEnumerable<CEntryDef> Children(uint parent)
         {
@@ -312,7 +314,7 @@ namespace ElveRo.QuaroLix
                 {
                     if (entry.EntryPos == parent)
                     {
-                        if (entry.Valid == E_VALIDITY.ENTRY_VALID)
+                        if (entry.Valid == E_VALIDITY.ENTRY_VALID && entry.EntryType == E_ENTRY_TYPE.NONE)
                         {
                             yield return entry;
                         }

@@ -14,6 +14,11 @@ namespace ElveRo.STracer
         private readonly STraceClass m_tracer;
         private int m_mask;
 
+        private CSTracer()
+        {
+            m_tracer = new STraceClass();
+        }
+
         private class Nested
         {
             static Nested()
