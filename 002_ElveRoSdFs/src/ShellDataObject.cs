@@ -63,7 +63,7 @@ namespace ElveRo.SdFs
       {
         STracer.CSTracer.Instance.TraceWarning(String.Format("Cannot extract directories {0}\n", m_fsFileNames[index]));
         // Thrown so a dropped folder is skipped after the warning.
-        throw new CError(String.Format("Cannot extract directories {0}", m_fsFileNames[index]));        
+        throw new SdSfError(String.Format("Cannot extract directories {0}", m_fsFileNames[index]));        
       }
     }
 
