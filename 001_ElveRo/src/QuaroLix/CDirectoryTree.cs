@@ -222,11 +222,16 @@ namespace ElveRo.QuaroLix
 
         internal uint FileSize(CEntryDef entry)
         {
-            if (entry.FileType != E_FS_FILE_TYPE.FS_FILE)
-                return 0;
+            ushort[] blocks;
+            return (entry.FileType == E_FS_FILE_TYPE.FS_FILE) ? fileSize(entry, out blocks) : 0;
+        }
+
+        // The size follows from the length of the file's block chain and its EOF mark.
+        private uint fileSize(CEntryDef entry, out ushort[] blocks)
+        {
             CEofMarkList eofList;
             CEofMark eofMark = m_fileSys.EofMarkTable.FindValid(entry.FileEntryOffset, out eofList);
-            ushort[] blocks = m_fileSys.BusyList.List(entry.FirstDataBlock);
+            blocks = m_fileSys.BusyList.List(entry.FirstDataBlock);
             if ((eofMark == null) || (blocks.Length == 0))
                 throw new SdSfError(string.Format("No EOF mark or data blocks for entry {0}", entry));
             return (uint)(blocks.Length - 1) * BlockSize + eofMark.GetLastBlockSize(BlockSize);
@@ -276,8 +281,8 @@ namespace ElveRo.QuaroLix
 
         private byte[] read(CEntryDef entry)
         {
-            var data = new byte[FileSize(entry)];
-            ushort[] blocks = m_fileSys.BusyList.List(entry.FirstDataBlock);
+            ushort[] blocks;
+            var data = new byte[fileSize(entry, out blocks)];
             using (FileStream fp = m_fileSys.OpenReadStream())
             {
                 for (int i = 0; i < blocks.Length; i++)
