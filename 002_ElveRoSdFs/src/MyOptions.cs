@@ -216,8 +216,11 @@ namespace ElveRo.SdFs
 				// registry error counts as not registered.
 				if(key != null)
 				{
+					key.Close();
 					key = rk.OpenSubKey(s_appName);
 					bRet = (key != null);
+					if(bRet)
+						key.Close();
 				}
 				else
 					bRet = false;
@@ -249,12 +252,15 @@ namespace ElveRo.SdFs
 			// Both the executable path and %1 are quoted so paths with spaces stay one argument.
 			// The shell replaces %1 with the opened file, e.g. "C:\Tools\App.exe" "D:\card.ffs".
 			subKey.SetValue(DEFAULT_CONTENT, String.Format("\"{0}\" \"%1\"", Application.ExecutablePath));
+			subKey.Close();
+			key.Close();
 
 			// link extension to command name (should have been created in the beginning)
 			subKey = rk.CreateSubKey(s_ext);
 			// The extension key's default value names the application key. This link is what lets
 			// a double-click on a .ffs file reach the open command above.
 			subKey.SetValue(DEFAULT_CONTENT, s_appName);
+			subKey.Close();
 		}
 
 		static private void unRegisterExt()

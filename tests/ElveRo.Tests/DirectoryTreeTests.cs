@@ -262,8 +262,13 @@ namespace ElveRo.Tests
             Assert.Equal(Enumerable.Range(0, 12).Select(i => (uint)i * 20), back.Files.Select(f => f.FileSize));
             back.Remove(P("f0"));
             back.MkDir("d", "", 3, 1);
+            back.MkDir("e", "", 3, 1);
+            back.Remove(P("d"));
             back.Save();
-            Assert.Equal(12, Open(image).Files.Count);
+            back = Open(image);
+            back.MkDir("g", "", 3, 1);
+            back.Save();
+            Assert.Equal(13, Open(image).Files.Count);
         }
 
         [Fact]

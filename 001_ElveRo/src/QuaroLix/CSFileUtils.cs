@@ -482,7 +482,8 @@ namespace ElveRo.QuaroLix
                 CEofMark eofm = CEofMark.Empty();
                 for (; cnt < (m_maxEntries - 1); cnt++)
                 {
-                    eofm.Write(bw);
+                    if (!eofm.Write(bw))
+                        return false;
                 }
             }
             return true;

@@ -95,6 +95,8 @@ namespace ElveRo.QuaroLix
                             entryList.FileEntryList.Add(entryDef);
                         }
                     }
+                    else
+                        entryList.FileEntryList.Add(new CEntryDef((uint)pos, fileEntry));
                 }
                 // The inner loop ends with count at -1 only when every slot of the block was read
                 // without an end marker or a link, so a block that is full and has no terminator
