@@ -675,17 +675,17 @@ namespace ElveRo.QuaroLix
                 {
                     m_headerOffset = i*length;
                     m_fp.Seek(m_headerOffset, SeekOrigin.Begin);
-                    T_FS_FLASH_HEADER_FORMAT fileEntryDefinition = T_FS_FLASH_HEADER_FORMAT.FromBinaryReaderBlock(rp);
+                    T_FS_FLASH_HEADER_FORMAT header = T_FS_FLASH_HEADER_FORMAT.FromBinaryReaderBlock(rp);
 
                     CSTracer.Instance.TraceTrace(string.Format("Locate header at offset {0:x}\n", m_headerOffset));
 
-                    m_signature = fileEntryDefinition.Valid1;
+                    m_signature = header.Valid1;
                     if (m_signature == 0xBB3333BB)
                     {
-                        m_blockSize = Utils.Swap_4(fileEntryDefinition.DeviceInfo.BlockSize);
-                        m_nbrOfBlocks = Utils.Swap_4(fileEntryDefinition.DeviceInfo.NbrOfBlocks);
+                        m_blockSize = Utils.Swap_4(header.DeviceInfo.BlockSize);
+                        m_nbrOfBlocks = Utils.Swap_4(header.DeviceInfo.NbrOfBlocks);
                         m_pattern =
-                            System.Text.Encoding.ASCII.GetString(fileEntryDefinition.Pattern).TrimEnd('\r', '\n', ' ');
+                            System.Text.Encoding.ASCII.GetString(header.Pattern).TrimEnd('\r', '\n', ' ');
 
                         CSTracer.Instance.TraceTrace(string.Format("FileSys:Open Found Header at {0:x}, blocksize {1:x} nbrblocks {2:x}\n", m_headerOffset, m_blockSize, m_nbrOfBlocks));
                         CSTracer.Instance.TraceTrace(m_pattern + "\n");
@@ -814,7 +814,7 @@ namespace ElveRo.QuaroLix
                         case E_ENTRY_TYPE.FILENAME_AND_EOF_ENTRY_TYPE:
                             {
                                 UInt32 offset = Utils.Swap_4(entryDef.ListLoc.FileEntryListLoc);
-                                if (!ProcessFileEntyListLoc(offset))
+                                if (!ProcessFileEntryListLoc(offset))
                                     return false;
 
                                 offset = Utils.Swap_4(entryDef.AddLoc.EOFMarkLoc);
@@ -876,7 +876,7 @@ namespace ElveRo.QuaroLix
             return true;
         }
 
-        private bool ProcessFileEntyListLoc(UInt32 offset)
+        private bool ProcessFileEntryListLoc(UInt32 offset)
         {
             m_entryDefsTable = new CEntryDefsTable(offset, BlockSize);
 

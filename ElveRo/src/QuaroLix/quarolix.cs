@@ -154,28 +154,28 @@ namespace ElveRo.QuaroLix
             fileEntry = 0;
             uint entryOffset = 0;
 
-            foreach (CEntryDefsList entryListOfLists in m_fileEntryListOfLists)
+            foreach (CEntryDefsList entryList in m_fileEntryListOfLists)
             {
                 //Keep for extending table in later step
-                entryOffset = entryListOfLists.FileEntryListOffset;
+                entryOffset = entryList.FileEntryListOffset;
 
-                if (entryListOfLists.FileEntryList.Count == 0)
+                if (entryList.FileEntryList.Count == 0)
                 {
-                    CEntryDef entryDef = new CEntryDef(entryListOfLists.FileEntryListOffset, newFileEntry);
+                    CEntryDef entryDef = new CEntryDef(entryList.FileEntryListOffset, newFileEntry);
                     CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Add entrydef {0}\n", entryDef.ToString()));
-                    entryListOfLists.FileEntryList.Add(entryDef);
-                    fileEntry = entryListOfLists.FileEntryListOffset;
+                    entryList.FileEntryList.Add(entryDef);
+                    fileEntry = entryList.FileEntryListOffset;
                     return true;
                 }
 
                 bool isLast;
-                fileEntry = FindNextFree(entryListOfLists, out isLast);
+                fileEntry = FindNextFree(entryList, out isLast);
 
                 if (!isLast)
                 {
                     CEntryDef entryDef = new CEntryDef(fileEntry, newFileEntry);
                     CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Add entrydef {0}\n", entryDef.ToString()));
-                    entryListOfLists.FileEntryList.Add(entryDef);
+                    entryList.FileEntryList.Add(entryDef);
                     return true;
                 }
             }
@@ -207,9 +207,9 @@ namespace ElveRo.QuaroLix
 
             //Add new list linked to previous list
             CEntryDefsList newEntryList = new CEntryDefsList(newEntryListOffset);
-            CEntryDef entryDef1 = new CEntryDef(newEntryListOffset, newFileEntry);
-            CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Add entry {0}\n", entryDef1.ToString()));
-            newEntryList.FileEntryList.Add(entryDef1);
+            CEntryDef newEntryDef = new CEntryDef(newEntryListOffset, newFileEntry);
+            CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Add entry {0}\n", newEntryDef.ToString()));
+            newEntryList.FileEntryList.Add(newEntryDef);
             m_fileEntryListOfLists.Add(newEntryList);
             // The new entry is the first slot of the new block, so its offset is the block's start
             // offset.
@@ -275,11 +275,11 @@ namespace ElveRo.QuaroLix
 
             uint offset = m_offset;
 
-            foreach (CEntryDefsList entryListOfLists in m_fileEntryListOfLists)
+            foreach (CEntryDefsList entryList in m_fileEntryListOfLists)
             {
-                offset = entryListOfLists.FileEntryListOffset;
-                CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Write entrydefTable at {0:X8}\n", entryListOfLists.FileEntryListOffset));
-                foreach (CEntryDef entryDef in entryListOfLists.FileEntryList)
+                offset = entryList.FileEntryListOffset;
+                CSTracer.Instance.TraceTrace(string.Format("CEntryDefsTable:Write entrydefTable at {0:X8}\n", entryList.FileEntryListOffset));
+                foreach (CEntryDef entryDef in entryList.FileEntryList)
                 {
                     // Keeps the offset following the last entry written, where the end marker is
                     // then placed.
@@ -297,9 +297,9 @@ namespace ElveRo.QuaroLix
         public void Dump(TextWriter tw)
         {
             tw.WriteLine("\nCEntryDefsTable elementSize 0x{0:X}", T_FLASH_FILE_ENTRY.GetStructSize());
-            foreach (CEntryDefsList entryListOfLists in m_fileEntryListOfLists)
+            foreach (CEntryDefsList entryList in m_fileEntryListOfLists)
             {
-                entryListOfLists.Dump(tw);
+                entryList.Dump(tw);
             }
         }
 
