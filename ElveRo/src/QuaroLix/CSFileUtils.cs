@@ -111,14 +111,12 @@ namespace ElveRo.QuaroLix
             List<string> pathElements = CFileInfo.SplitPathname(path);
             var pe = new string[pathElements.Count];
             int index = 0;
-            int len = 0;
             foreach (var s in pathElements)
             {
                 if (s.Length > 24)
                     pe[index] = s.Substring(0, 24);
                 else
                     pe[index] = s;
-                len += pe[index].Length;
                 ++index;
             }
             path = String.Join(Path.DirectorySeparatorChar.ToString(), pe);
@@ -790,15 +788,13 @@ namespace ElveRo.QuaroLix
                 br.ReadBytes(j);
 
             // Check next valid tag
-            Int32 tmpInt32 = br.ReadInt32();
-            if (tmpInt32 != 0x33BBBB33)
+            if (br.ReadInt32() != 0x33BBBB33)
                 return false;
 
             // Traverse EntryDefinitions and create system objects
 
-            foreach (T_ENTRY_DEFINITION ed in List(entryDefs))
+            foreach (T_ENTRY_DEFINITION entryDef in List(entryDefs))
             {
-                var entryDef = ed;
                 if (entryDef.Valid == E_VALIDITY.ENTRY_VALID)
                 {
                     switch (entryDef.EntryType)
@@ -872,7 +868,6 @@ namespace ElveRo.QuaroLix
             m_busyList = new CBusyList(offset, (Int32) this.NbrOfBlocks);
 
             BusyList.Read(m_fp);
-            UInt16 f = m_busyList.FreeSpace;
             return true;
         }
 
