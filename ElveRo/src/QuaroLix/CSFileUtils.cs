@@ -90,7 +90,7 @@ namespace ElveRo.QuaroLix
 
         public static bool IsValidSdPath(string pathName)
         {
-            if (pathName.Length > 64)
+            if (pathName.Length > (int)E_MISC.MAX_PATH_LEN)
                 return false;
             var regex = new Regex("[ \t]+");
             if (regex.IsMatch(pathName))
@@ -98,7 +98,7 @@ namespace ElveRo.QuaroLix
             List<string> pathElements = CFileInfo.SplitPathname(pathName);
             foreach (var s in pathElements)
             {
-                if (s.Length > 24)
+                if (s.Length > (int)E_MISC.MAX_FILENAME_LEN)
                     return false;
             }
             return true;
@@ -113,15 +113,15 @@ namespace ElveRo.QuaroLix
             int index = 0;
             foreach (var s in pathElements)
             {
-                if (s.Length > 24)
-                    pe[index] = s.Substring(0, 24);
+                if (s.Length > (int)E_MISC.MAX_FILENAME_LEN)
+                    pe[index] = s.Substring(0, (int)E_MISC.MAX_FILENAME_LEN);
                 else
                     pe[index] = s;
                 ++index;
             }
             path = String.Join(Path.DirectorySeparatorChar.ToString(), pe);
-            if (path.Length > 64)
-                path = path.Substring(0, 64);
+            if (path.Length > (int)E_MISC.MAX_PATH_LEN)
+                path = path.Substring(0, (int)E_MISC.MAX_PATH_LEN);
             return path;
         }
     }
