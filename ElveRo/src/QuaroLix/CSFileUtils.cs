@@ -394,9 +394,9 @@ namespace ElveRo.QuaroLix
             // Create new list if no spape availible in the existing ones
 
             var blockNumber = (ushort) (offset/m_blockSize);
-            ushort nl;
-            UInt32 ob = m_busyList.Expand(blockNumber, 1, out nl);
-            if (ob == UInt16.MaxValue)
+            ushort newLastBlock;
+            UInt32 newBlockOffset = m_busyList.Expand(blockNumber, 1, out newLastBlock);
+            if (newBlockOffset == UInt16.MaxValue)
             {
                 CSTracer.Instance.TraceError("CEofMarkTable:Add Cannot allocate disk block\n");
                 return false;
@@ -404,16 +404,16 @@ namespace ElveRo.QuaroLix
 
             // Create Eof mark pointer entry
 
-            ob *= m_blockSize;
-            T_EOF_MARK nb = new T_EOF_MARK();
-            nb.EOFMark = Utils.Swap_4(ob);
-            nb.EntryType = E_ENTRY_TYPE.NEXT_BLOCK_ENTRY_TYPE;
-            nb.Valid = E_VALIDITY.ENTRY_VALID;
-            m_eofMarkListOfLists[m_eofMarkListOfLists.Count - 1].EofMarkList.Add(new CEofMark(nb));
+            newBlockOffset *= m_blockSize;
+            T_EOF_MARK nextBlockMark = new T_EOF_MARK();
+            nextBlockMark.EOFMark = Utils.Swap_4(newBlockOffset);
+            nextBlockMark.EntryType = E_ENTRY_TYPE.NEXT_BLOCK_ENTRY_TYPE;
+            nextBlockMark.Valid = E_VALIDITY.ENTRY_VALID;
+            m_eofMarkListOfLists[m_eofMarkListOfLists.Count - 1].EofMarkList.Add(new CEofMark(nextBlockMark));
 
-            CSTracer.Instance.TraceTrace(string.Format("CEofMarkTable:Add Create new EofMarks block at {0:X4}\n", ob));
+            CSTracer.Instance.TraceTrace(string.Format("CEofMarkTable:Add Create new EofMarks block at {0:X4}\n", newBlockOffset));
 
-            var newEml = new CEofMarkList(ob);
+            var newEml = new CEofMarkList(newBlockOffset);
             var newEm = new CEofMark(eofMark);
             CSTracer.Instance.TraceTrace(string.Format("CEofMarkTable:Add EOF Mark {0}\n", newEm.ToString(m_blockSize)));
 
